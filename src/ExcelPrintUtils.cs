@@ -27,7 +27,7 @@ namespace Kingdee.BOS.ExcelPrint.Core
     {
         public static byte[] CreateTemplate(Context ctx, FormMetadata metadata)
         {
-            var template = new ExportTemplate(ctx, metadata, extParam: InvokeType.Server);
+            var template = new ExportTemplate(ctx, metadata, type: InvokeType.Server);
             return template.ToBuffer();
         }
 
@@ -40,7 +40,7 @@ namespace Kingdee.BOS.ExcelPrint.Core
             Dictionary<string, string> billPks, bool isMerged,
             Dictionary<string, List<string>> selectedEntityIds = null)
         {
-            var export = new ExportData(ctx, formId, isMerged, isExportData: false, extParam: InvokeType.Client);
+            var export = new ExportData(ctx, formId, isMerged, forExport: false, type: InvokeType.Client);
             return export.ToBuffer(templates, printPara, billPks, selectedEntityIds);
         }
 
@@ -98,7 +98,7 @@ namespace Kingdee.BOS.ExcelPrint.Core
             Dictionary<string, string> billPks, bool isMerged, InvokeType type = InvokeType.Client,
             Dictionary<string, List<string>> selectedEntityIds = null)
         {
-            var export = new ExportData(ctx, formId, isMerged, isExportData: true, extParam: type);
+            var export = new ExportData(ctx, formId, isMerged, forExport: true, type: type);
             return export.ToBuffer(templates, printPara, billPks, selectedEntityIds);
         }
 

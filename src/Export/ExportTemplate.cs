@@ -17,7 +17,6 @@ using Kingdee.BOS.Resource;
 using Kingdee.BOS.ExcelPrint.Core.Export.Template;
 using Kingdee.BOS.ExcelPrint.Core.Formatters.DataInfo;
 using Kingdee.BOS.Core.NotePrint;
-using Kingdee.BOS.ExcelPrint.Core.Export.DataHandler.AppenderImpl;
 
 namespace Kingdee.BOS.ExcelPrint.Core.Export
 {

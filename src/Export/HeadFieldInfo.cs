@@ -1,6 +1,5 @@
 using Kingdee.BOS.ExcelPrint.Core.Formatters.DataInfo;
 using Kingdee.BOS.ExcelPrint.Core.Export.Template;
-using Kingdee.BOS.ExcelPrint.Core.Common.Exception;
 using Kingdee.BOS.Core.Metadata.FormElement;
 using Kingdee.BOS.Core.Util;
 using Kingdee.BOS.Core.Metadata.FieldElement;

@@ -153,7 +153,7 @@ namespace Kingdee.BOS.ExcelPrint.Core.Formatters
             _needRemoveGroupFlagRow = needRemoveGroupFlagRow;
             // Pictures in the block (end row inclusive, hence +1) are captured before rows shift.
             // Afterwards they are reset against the row after the last used row.
-            var pictures = ad.Sheet.GetAllPictureInfos(_startRowIndex, _endRowIndex + 1);
+            var pictures = ad.Sheet.GetAllPictureInfos(_startRowIndex, _endRowIndex + 1, null, null);
 
             Format(ad);
 

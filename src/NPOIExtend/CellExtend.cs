@@ -635,7 +635,7 @@ namespace Kingdee.BOS.ExcelPrint.Core.NPOIExtend
 				}
 
 				//判断类型【value=value type=type】
-				if (type.Equals(FormulaValueType.Default))
+				if (type.Equals(FormulaValueType.Formula))
 				{
 					if (!string.IsNullOrWhiteSpace(result))
 					{

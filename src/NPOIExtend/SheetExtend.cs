@@ -576,7 +576,7 @@ namespace Kingdee.BOS.ExcelPrint.Core.NPOIExtend
 
 		private static void MovePictures(XSSFSheet sheet, int? minRow, int? maxRow, int? minCol, int? maxCol, bool onlyInternal, int moveRowCount, int moveColCount)
 		{
-			List<POIXMLDocumentPart> relations = sheet.GetRelations();
+			IList<POIXMLDocumentPart> relations = sheet.GetRelations();
 			foreach (POIXMLDocumentPart relation in relations)
 			{
 				if (relation is XSSFDrawing)
@@ -636,7 +636,7 @@ namespace Kingdee.BOS.ExcelPrint.Core.NPOIExtend
 		private static List<PictureInfo> GetAllPictureInfos(XSSFSheet sheet, int? minRow, int? maxRow, int? minCol, int? maxCol, bool onlyInternal)
 		{
 			List<PictureInfo> result = new List<PictureInfo>();
-			List<POIXMLDocumentPart> relations = sheet.GetRelations();
+			IList<POIXMLDocumentPart> relations = sheet.GetRelations();
 			foreach (POIXMLDocumentPart relation in relations)
 			{
 				if (relation is XSSFDrawing)
@@ -707,7 +707,7 @@ namespace Kingdee.BOS.ExcelPrint.Core.NPOIExtend
 
 		private static void RemovePictures(XSSFSheet sheet, int? minRow, int? maxRow, int? minCol, int? maxCol, bool onlyInternal)
 		{
-			List<POIXMLDocumentPart> relations = sheet.GetRelations();
+			IList<POIXMLDocumentPart> relations = sheet.GetRelations();
 			foreach (POIXMLDocumentPart relation in relations)
 			{
 				if (relation is XSSFDrawing)
@@ -749,7 +749,7 @@ namespace Kingdee.BOS.ExcelPrint.Core.NPOIExtend
 		/// </summary>
 		private static void ResetPicture(XSSFSheet sheet, PictureInfo pictureInfo, int? minRow, int? maxRow)
 		{
-			List<POIXMLDocumentPart> relations = sheet.GetRelations();
+			IList<POIXMLDocumentPart> relations = sheet.GetRelations();
 			foreach (POIXMLDocumentPart relation in relations)
 			{
 				if (relation is XSSFDrawing)
@@ -1376,7 +1376,7 @@ namespace Kingdee.BOS.ExcelPrint.Core.NPOIExtend
 			return (CT_Worksheet)field.GetValue(sheet);
 		}
 
-		public static CT_ConditionalFormatting GetCTCf(XSSFConditionalFormatting cf)
+		public static CT_ConditionalFormatting GetCTCf(this XSSFConditionalFormatting cf)
 		{
 			Type type = cf.GetType();
 			FieldInfo field = type.GetField("_cf", BindingFlags.Instance | BindingFlags.NonPublic);

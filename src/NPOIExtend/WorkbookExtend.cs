@@ -88,7 +88,7 @@ namespace Kingdee.BOS.ExcelPrint.Core.NPOIExtend
         /// </summary>
         /// <param name="buffer"></param>
         /// <returns></returns>
-        public static IWorkbook LoadWorkbook(byte[] buffer)
+        public static IWorkbook LoadWorkbook(this byte[] buffer)
         {
             using (var ms = new MemoryStream())
             {

@@ -130,7 +130,7 @@ namespace Kingdee.BOS.ExcelPrint.Core.Export.DataHandler
         {
             string entryIdKey = "FBillHead.FEntryInterID";
 
-            var entryIdInfos = new FieldCellInfo(entryIdKey, entryIdKey, -1, -1);
+            var entryIdInfos = new FieldCellInfo(entryIdKey, entryIdKey, -1, -1, -1);
             // Adds the entry id field to the caller's list, so the list grows by one on every
             // call.
             fields.Add(entryIdInfos);

@@ -1,6 +1,5 @@
 using Kingdee.BOS.ExcelPrint.Core.Formatters.DataInfo;
 using Kingdee.BOS.ExcelPrint.Core.Export.Template;
-using Kingdee.BOS.ExcelPrint.Core.Prints;
 using Kingdee.BOS.Util;
 using System;
 using System.Collections.Generic;

@@ -312,7 +312,7 @@ namespace Kingdee.BOS.ExcelPrint.Core.Export.DataHandler
 			IEnumerable<FormDataHandler> formDataHandlers = allDatas.Select(d => this.CreateFormDataHandler(d));
 			foreach (var field in headFields)
 			{
-				SimpleCellValueInfo curValue = retData.GetCellValueInfo(field);
+				CellValueInfo curValue = retData.GetCellValueInfo(field);
 				if (curValue != null)
 				{
 					string joinValue = string.Join(field.JoinSeparator,

@@ -1,0 +1,4 @@
+// Stand-in for the host platform's namespace Kingdee.BOS.FileServer: the library only names it in a using line. Not the host's code.
+namespace Kingdee.BOS.FileServer
+{
+}

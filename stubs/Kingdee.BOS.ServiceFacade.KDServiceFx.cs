@@ -1,0 +1,4 @@
+// Stand-in for the host platform's namespace Kingdee.BOS.ServiceFacade.KDServiceFx: the library only names it in a using line. Not the host's code.
+namespace Kingdee.BOS.ServiceFacade.KDServiceFx
+{
+}
