@@ -50,7 +50,7 @@ namespace Kingdee.BOS.NotePrinting.Ctrl.ExtCommon.DigitalStyle
                 var fraction = text.Substring(point + 1).TrimEnd('0');
                 if (fraction.Length > 0)
                 {
-                    result += ".";
+                    result += "点";
                     foreach (var c in fraction) result += digits[c - '0'];
                 }
             }
