@@ -256,7 +256,14 @@ namespace Kingdee.BOS.Contracts
                     var field = item.BusinessInfo.GetField(m.Groups[1].Value);
                     var data = item.DataEntity;
                     if (field == null || data == null || !data.DynamicObjectType.Properties.ContainsKey(field.PropertyName)) return m.Value;
-                    return Convert.ToString(data[field.PropertyName]);
+                    var value = data[field.PropertyName];
+                    if (value is DynamicObject bd && field is BaseDataField bdField)
+                    {
+                        // Base data shows its display field.
+                        var shown = bdField.GetRefPropertyNameByKey(bdField.SrcDisplayFieldName ?? bdField.NameProperty?.Key ?? "");
+                        value = bd.DynamicObjectType.Properties.ContainsKey(shown) ? bd[shown] : bd["Id"];
+                    }
+                    return Convert.ToString(value);
                 });
             }
         }

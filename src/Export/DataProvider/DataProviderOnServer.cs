@@ -379,7 +379,7 @@ namespace Kingdee.BOS.ExcelPrint.Core.Export.DataProvider
                 DynamicObject dataEntity = billDataDic.ContainsKey(item) ? billDataDic[item] as DynamicObject : null;
                 //从billDataDic中获取billno，可能对应多个tempid
                 object billNo = dataEntity == null ? string.Empty : ((DynamicObject)dataEntity).DynamicObjectType.Properties.ContainsKey(propName) ? dataEntity[propName] : string.Empty;
-                foreach (var templateId in templateIds)
+                foreach (var templateId in templateIds.Distinct())
                 {
                     var templateName = templateId2FileNameDic.ContainsKey(templateId)
                         ? templateId2FileNameDic[templateId]
