@@ -114,6 +114,44 @@ namespace ExcelPrint.Core.Tests
         public DynamicObjectCollection Templates(params string[] ids) =>
             new Kingdee.BOS.Contracts.HostService().GetExcelTemplate(Ctx, new List<string>(ids));
 
+        /// <summary>The text of every shape on a sheet (text boxes, the watermark).</summary>
+        public static List<string> ShapeTexts(ISheet sheet)
+        {
+            var drawing = ((XSSFSheet)sheet).GetDrawingPatriarch();
+            var texts = new List<string>();
+            if (drawing != null)
+            {
+                foreach (var shape in drawing.GetShapes())
+                {
+                    if (shape is XSSFSimpleShape simple) texts.Add(simple.Text);
+                }
+            }
+            return texts;
+        }
+
+        /// <summary>Sets a cell's text, creating the row and cell.</summary>
+        public static void Set(ISheet sheet, int row, int col, string value)
+        {
+            var r = sheet.GetRow(row) ?? sheet.CreateRow(row);
+            (r.GetCell(col) ?? r.CreateCell(col)).SetCellValue(value);
+        }
+
+        /// <summary>An entry filter on the template's EntryFilters sheet.</summary>
+        public static Action<IWorkbook> Filter(string filter) => wb => Set(wb.GetSheet("EntryFilters"), 1, 1, filter);
+
+        /// <summary>The texts of every sheet, for comparing whole workbooks.</summary>
+        public static string AllTexts(byte[] bytes)
+        {
+            var wb = Read(bytes);
+            var all = new List<string>();
+            for (int i = 0; i < wb.NumberOfSheets; i++)
+            {
+                all.Add(wb.GetSheetName(i));
+                all.AddRange(Texts(wb.GetSheetAt(i)));
+            }
+            return string.Join("|", all);
+        }
+
         public static IWorkbook Read(byte[] bytes) => new XSSFWorkbook(new MemoryStream(bytes));
 
         /// <summary>Every non-empty cell text of a sheet, row by row.</summary>
