@@ -1,0 +1,125 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using NPOI.XSSF.UserModel;
+using Xunit;
+using static ExcelPrint.Core.Tests.SampleHost;
+
+namespace ExcelPrint.Core.Tests
+{
+    /// <summary>The rules of the formatting path that printing and exporting rest on.</summary>
+    public class FormattingRuleTests
+    {
+        private static string Text(NPOI.SS.UserModel.ISheet sheet, int row, int col) => sheet.GetRow(row)?.GetCell(col)?.ToString();
+
+        [Fact]
+        public void Paging_PutsEachPagesRowsUnderANumberedCopyOfTheTemplate()
+        {
+            var host = new SampleHost();
+            host.AddBill(1, "SO001", "Acme", ("Bolt", 1, 1m), ("Nut", 2, 1m), ("Gear", 3, 1m));
+            host.Template("T1", wb =>
+            {
+                var t = wb.GetSheet("Template");
+                Set(t, 0, 3, "${PageNumber}");
+                Set(t, 0, 4, "${PageCount}");
+                Set(t, 8, 0, "${Paging||EachPage_1||Divider_RowBreak}");
+            });
+
+            var sheet = Read(PrintTests.Print(host, false, null)).GetSheet("SO001");
+
+            Assert.Equal(new[] { "1", "3" }, new[] { Text(sheet, 0, 3), Text(sheet, 0, 4) });
+            Assert.Equal(new[] { "2", "3" }, new[] { Text(sheet, 7, 3), Text(sheet, 14, 3) });
+            Assert.Equal(new[] { "Bolt", "Nut", "Gear" }, new[] { 6, 13, 20 }.Select(r => Text(sheet, r, 1)));
+            Assert.Equal(new[] { 6, 13 }, sheet.RowBreaks);
+        }
+
+        [Fact]
+        public void Grouping_GathersTheRowsOfOneGroup()
+        {
+            var host = new SampleHost();
+            host.AddBill(1, "SO001", "Acme", ("Bolt", 1, 1m), ("Nut", 2, 1m), ("Bolt", 3, 1m));
+            host.Template("T1", wb =>
+            {
+                var t = wb.GetSheet("Template");
+                t.ShiftRows(6, 6, 1);
+                Set(t, 6, 0, "${GROUP_BEGIN}");
+                Set(t, 7, 1, "${FEntity.FMaterial||GROUP}");
+                Set(t, 8, 0, "${GROUP_END}");
+            });
+
+            var sheet = Read(PrintTests.Print(host, false, null)).GetSheet("SO001");
+
+            Assert.Equal(new[] { "Bolt", "Bolt", "Nut" }, Enumerable.Range(6, 3).Select(r => Text(sheet, r, 1)));
+            Assert.Equal(new[] { "1", "3", "2" }, Enumerable.Range(6, 3).Select(r => Text(sheet, r, 2)));
+        }
+
+        [Fact]
+        public void ContinuousPrinting_PutsTheBillsInOneSheetWithIntervalRows()
+        {
+            var host = PrintTests.TwoBills();
+            host.Template();
+
+            var wb = Read(PrintTests.Print(host, false, new Dictionary<string, object> { { "continuePrintSelected", "1" }, { "intervalRow", "3" } }));
+
+            Assert.Equal(1, wb.NumberOfSheets);
+            var sheet = wb.GetSheetAt(0);
+            Assert.Equal("SO001", Text(sheet, 2, 1));
+            Assert.Equal("Nut", Text(sheet, 7, 1));
+            // Eight template rows and three interval rows.
+            Assert.Equal("SO002", Text(sheet, 13, 1));
+            Assert.Equal("Gear", Text(sheet, 17, 1));
+        }
+
+        [Fact]
+        public void SheetNames_FollowTheFormat_AndEachMoreTemplateAddsASuffix()
+        {
+            var host = PrintTests.TwoBills();
+            host.Template("T1");
+            host.Template("T2");
+
+            var wb = Read(PrintTests.Print(host, false, new Dictionary<string, object> { { "dynamicSheetNameFormat", "${FBillHead.FCustId}-${FBillHead.FBillNo}" } }, "T1", "T2"));
+
+            Assert.Equal(new[] { "Acme-SO001", "Zenith-SO002", "Acme-SO001_1", "Zenith-SO002_1" },
+                Enumerable.Range(0, wb.NumberOfSheets).Select(i => wb.GetSheetName(i)));
+            Assert.Equal("Nut", Text(wb.GetSheet("Acme-SO001_1"), 7, 1));
+        }
+
+        [Fact]
+        public void SheetKeywords_FillHeaderFooterTextBoxesAndSessionValues()
+        {
+            var host = PrintTests.TwoBills();
+            host.Template("T1", wb =>
+            {
+                var t = wb.GetSheet("Template");
+                Set(t, 1, 0, "${CurrentUser}");
+                Set(t, 1, 1, "${CurrentOrg}");
+                Set(t, 1, 2, "${CurrentTime}");
+                t.Header.Center = "${FBillHead.FBillNo}";
+                t.Footer.Left = "${FBillHead.FCustId}";
+                var box = ((XSSFDrawing)t.CreateDrawingPatriarch()).CreateTextbox(new XSSFClientAnchor(0, 0, 0, 0, 5, 1, 7, 3));
+                box.SetText(new XSSFRichTextString("Customer ${FBillHead.FCustId}"));
+            });
+
+            var sheet = Read(PrintTests.Print(host, false, null)).GetSheet("SO002");
+
+            Assert.Equal("SO002", sheet.Header.Center);
+            Assert.Equal("Zenith", sheet.Footer.Left);
+            Assert.Contains("Customer Zenith", ShapeTexts(sheet));
+            Assert.Equal(new[] { "tester", "Head Office" }, new[] { Text(sheet, 1, 0), Text(sheet, 1, 1) });
+            Assert.Equal(DateTime.Today, sheet.GetRow(1).GetCell(2).DateCellValue?.Date);
+        }
+
+        [Fact]
+        public void DeniedFields_PrintAsStars_AndEverySheetCarriesTheLicenceWatermark()
+        {
+            var host = PrintTests.TwoBills();
+            host.Ctx.Store.DeniedFields.Add("FPrice");
+            host.Template();
+
+            var wb = Read(PrintTests.Print(host, false, null));
+
+            Assert.Equal(new[] { "2", "***" }, new[] { Text(wb.GetSheet("SO001"), 6, 2), Text(wb.GetSheet("SO001"), 6, 3) });
+            Assert.All(Enumerable.Range(0, wb.NumberOfSheets), i => Assert.Contains(ShapeTexts(wb.GetSheetAt(i)), t => t.StartsWith("演示版")));
+        }
+    }
+}
