@@ -1,8 +1,9 @@
 // Stand-in for the host platform's digit styles (Kingdee.BOS.NotePrinting.Ctrl.ExtCommon.DigitalStyle):
-// numbers written in Chinese digits (DBNum1, DBNum2) and as an RMB amount in words (RMB). Not the host's code.
+// numbers written in Chinese digits (DBNum1, DBNum2) and as an RMB amount in words (RMB, RMBDZ, RMBYDZ). Not the host's code.
 using System;
 using System.Globalization;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace Kingdee.BOS.NotePrinting.Ctrl.ExtCommon.DigitalStyle
 {
@@ -24,15 +25,22 @@ namespace Kingdee.BOS.NotePrinting.Ctrl.ExtCommon.DigitalStyle
         /// <summary>The number in this style; a style it does not write, or no number, gives the text back.</summary>
         public string translate2(string number)
         {
-            if (!decimal.TryParse(number, NumberStyles.Any, CultureInfo.InvariantCulture, out var value)) return number;
+            // A text before the number, such as a negative marker, is kept.
+            var match = Regex.Match(number ?? "", @"^(.*?)(-?\d+(\.\d+)?)$");
+            if (!match.Success || !decimal.TryParse(match.Groups[2].Value, NumberStyles.Any, CultureInfo.InvariantCulture, out var value)) return number;
+            var prefix = match.Groups[1].Value;
             switch (_style.ToUpperInvariant())
             {
                 case "DBNUM1":
-                    return Digits(value, Lower, LowerUnits);
+                    return prefix + Digits(value, Lower, LowerUnits);
                 case "DBNUM2":
-                    return Digits(value, Upper, UpperUnits);
+                    return prefix + Digits(value, Upper, UpperUnits);
                 case "RMB":
-                    return Amount(value);
+                    return prefix + Amount(value, "元", false);
+                case "RMBDZ":
+                    return prefix + Amount(value, "元", true);
+                case "RMBYDZ":
+                    return prefix + Amount(value, "圆", true);
                 default:
                     return number;
             }
@@ -57,7 +65,8 @@ namespace Kingdee.BOS.NotePrinting.Ctrl.ExtCommon.DigitalStyle
             return result;
         }
 
-        private static string Amount(decimal value)
+        /// <summary>An amount in words; with whole, 整 closes an amount without fen.</summary>
+        private static string Amount(decimal value, string yuanUnit, bool whole)
         {
             var sign = value < 0 ? "负" : "";
             value = Math.Round(Math.Abs(value), 2);
@@ -65,11 +74,12 @@ namespace Kingdee.BOS.NotePrinting.Ctrl.ExtCommon.DigitalStyle
             var cents = (int)((value - yuan) * 100);
             int jiao = cents / 10, fen = cents % 10;
             var result = new StringBuilder(sign);
-            if (yuan > 0) result.Append(Integer(yuan, Upper, UpperUnits)).Append("元");
-            if (cents == 0) return (yuan == 0 ? "零元" : result.ToString()) + "整";
+            if (yuan > 0) result.Append(Integer(yuan, Upper, UpperUnits)).Append(yuanUnit);
+            if (cents == 0) return (yuan == 0 ? "零" + yuanUnit : result.ToString()) + (whole ? "整" : "");
             if (jiao > 0) result.Append(Upper[jiao]).Append("角");
             else if (yuan > 0) result.Append(Upper[0]);
             if (fen > 0) result.Append(Upper[fen]).Append("分");
+            else if (whole) result.Append("整");
             return result.ToString();
         }
 

@@ -51,7 +51,7 @@ namespace Kingdee.BOS.NotePrinting.ReportOne.Print.Designer.Element
 
     public class PictureObject : AbstractR1PrintObjectWidthData
     {
-        /// <summary>The picture's path when it is bound to no field.</summary>
+        /// <summary>The picture itself (image bytes) when it is bound to no field.</summary>
         public object ImageContent { get; set; }
         public object getImageContent() => ImageContent;
     }

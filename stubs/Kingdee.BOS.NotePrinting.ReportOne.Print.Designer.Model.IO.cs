@@ -52,7 +52,7 @@ namespace Kingdee.BOS.NotePrinting.ReportOne.Print.Designer.Model.IO
                     obj = text;
                     break;
                 case "Picture":
-                    obj = new PictureObject { ImageContent = Attr(e, "image") };
+                    obj = new PictureObject { ImageContent = e.HasAttribute("image") ? Convert.FromBase64String(e.GetAttribute("image")) : null };
                     break;
                 case "Barcode":
                     obj = new BarcodeObject
@@ -124,17 +124,11 @@ namespace Kingdee.BOS.NotePrinting.ReportOne.Print.Designer.Model.IO
             return grid;
         }
 
-        /// <summary>The field named in the field attribute, when the form holds it.</summary>
+        /// <summary>The field named in the field attribute: a field key of the form, with a property after a dot.</summary>
         private static Field BindField(XmlElement e, BusinessInfo info)
         {
             var name = Attr(e, "field");
-            if (name == null) return null;
-            var key = name.Split('.')[0];
-            if (info != null && info.GetField(key) == null && info.GetEntryEntity(key.Split('_')[0]) == null)
-            {
-                throw new XmlException("The note template binds an unknown field: " + name);
-            }
-            return new Field(name);
+            return name == null ? null : new Field(name);
         }
 
         private static string Attr(XmlElement e, string name) => e.HasAttribute(name) ? e.GetAttribute(name) : null;
