@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 
 namespace Kingdee.BOS.Core.Report
 {
@@ -55,6 +56,46 @@ namespace Kingdee.BOS.Core.Report
         public FormatType FormmatType { get; set; }
         public bool IsExport { get; set; }
         public bool IsPrint { get; set; }
+    }
+
+    /// <summary>
+    /// The host's paged report view as it caches itself for Excel printing: its pages of data with
+    /// their titles. Formatting hands back a copy of the page's table (the real view applies its
+    /// display formats).
+    /// </summary>
+    public class MoveReportView : IMoveReportView, IMoveReportModel, ISysReportViewService
+    {
+        public MoveReportView(Context context, ReportTitles titles, params DataTable[] pages)
+        {
+            Context = context;
+            Titles = titles;
+            Pages = new List<DataTable>(pages);
+        }
+
+        public Context Context { get; private set; }
+        public ReportTitles Titles { get; private set; }
+        public List<DataTable> Pages { get; private set; }
+        public IMoveReportModel Model => this;
+        public int ListCount => Pages.Count;
+
+        public ReportTitles GetReportTitles() => Titles;
+
+        /// <summary>The page asked; start and count -1 mean all its rows.</summary>
+        public IReportData GetExportData(int start, int count, int pageIndex)
+        {
+            var page = Pages[pageIndex].Copy();
+            if (count >= 0)
+            {
+                var rows = page.Rows.Cast<DataRow>().ToList();
+                for (int i = rows.Count - 1; i >= 0; i--)
+                {
+                    if (i < start || i >= start + count) page.Rows.Remove(rows[i]);
+                }
+            }
+            return new ReportData { DataSource = page, ReportTitles = Titles };
+        }
+
+        public DataTable FormatTableWithParameter(ReportFormatParameter parameter) => parameter.ReportData.DataSource.Copy();
     }
 
     public enum FormatType

@@ -1794,11 +1794,11 @@ namespace Kingdee.BOS.ExcelPrint.Core.Export
             // These characters are not allowed in sheet names, so they are removed.
             name = name.Replace("\\", "").Replace("/", "").Replace("?", "")
                 .Replace("*", "").Replace("[", "").Replace("]", "").Replace(":", "");
-            // A name longer than 31 characters is replaced by a new GUID string, so it no longer
-            // carries the bill number.
+            // A name longer than 31 characters is replaced by the first 31 digits of a new GUID,
+            // so it no longer carries the bill number.
             if (name.Length > 31)
             {
-                name = Guid.NewGuid().ToString("N");
+                name = Guid.NewGuid().ToString("N").Substring(0, 31);
             }
             sheet.ReName(name);
         }
