@@ -18,11 +18,23 @@ namespace Kingdee.BOS.NotePrinting.Util
             return ToCollection(table, table == null ? null : string.Format("NodeKey = '{0}'", (nodeKey ?? "").Replace("'", "''")));
         }
 
-        /// <summary>The bill's approval records that the filter (a DataTable expression over their columns) keeps.</summary>
+        /// <summary>
+        /// The bill's approval records that the filter (a DataTable expression over their columns)
+        /// keeps; after a ";" the directive Node-LastApproveRecord keeps each node's last record.
+        /// </summary>
         public static DynamicObjectCollection GetApproveLineData(Context ctx, FormMetadata meta, string billId, string filter)
         {
             ctx.Store.ApproveLines.TryGetValue(billId ?? "", out var table);
-            return ToCollection(table, filter);
+            var parts = (filter ?? "").Split(';');
+            var records = ToCollection(table, parts[0]);
+            if (records != null && parts.Skip(1).Any(d => d.Trim().Equals("Node-LastApproveRecord", StringComparison.OrdinalIgnoreCase)))
+            {
+                var last = records.GroupBy(r => Convert.ToString(r["ac_approve_FActivityName"]))
+                    .Select(g => g.OrderBy(r => r["ac_approve_FCompletedTime"] as DateTime? ?? DateTime.MinValue).Last()).ToList();
+                records.Clear();
+                foreach (var record in last) records.Add(record);
+            }
+            return records;
         }
 
         public static DynamicObjectCollection GetDiscussData(Context ctx, FormMetadata meta, string billId)
