@@ -18,8 +18,7 @@ namespace Kingdee.BOS.Core.NotePrint
     public enum PrintLicType
     {
         Free,
-        TimeLimit,
-        Formal
+        TimeLimit
     }
 
     /// <summary>One bill and template whose export file name the print service evaluates.</summary>
