@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Kingdee.BOS;
+using Kingdee.BOS.Core.Metadata.FieldElement;
 using NPOI.XSSF.UserModel;
 using Xunit;
 using static ExcelPrint.Core.Tests.SampleHost;
@@ -120,6 +122,30 @@ namespace ExcelPrint.Core.Tests
 
             Assert.Equal(new[] { "2", "***" }, new[] { Text(wb.GetSheet("SO001"), 6, 2), Text(wb.GetSheet("SO001"), 6, 3) });
             Assert.All(Enumerable.Range(0, wb.NumberOfSheets), i => Assert.Contains(ShapeTexts(wb.GetSheetAt(i)), t => t.StartsWith("演示版")));
+        }
+    
+        [Fact]
+        public void ImageFields_PutTheFileServersPictureInTheCell()
+        {
+            var host = new SampleHost();
+            host.Order.BusinessInfo.Add(new ImageFileServerField("FPhoto") { EntityKey = "FBillHead", Name = new LocaleValue("Photo") });
+            var fileId = Guid.NewGuid().ToString();
+            using (var bitmap = new System.Drawing.Bitmap(8, 8))
+            using (var ms = new System.IO.MemoryStream())
+            {
+                bitmap.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+                host.Ctx.Store.Files[fileId] = ms.ToArray();
+            }
+            var bill = host.AddBill(1, "SO001", "Acme", ("Bolt", 1, 1m));
+            host.Ctx.Store.Bills[FormId][0] = bill.ProjectTo(host.Order.BusinessInfo.GetDynamicObjectType(true));
+            host.Ctx.Store.Bills[FormId][0]["FPhoto"] = fileId;
+            host.Template("T1", wb => Set(wb.GetSheet("Template"), 1, 0, "${FBillHead.FPhoto}"));
+
+            var sheet = (XSSFSheet)Read(PrintTests.Print(host, false, null)).GetSheet("SO001");
+
+            var picture = sheet.GetDrawingPatriarch().GetShapes().OfType<XSSFPicture>().Single();
+            Assert.Equal(host.Ctx.Store.Files[fileId], picture.PictureData.Data);
+            Assert.Equal(1, picture.ClientAnchor.Row1);
         }
     }
 }
