@@ -1,4 +1,5 @@
 using System.IO;
+using System.IO.Compression;
 using Kingdee.BOS.ExcelPrint.Core;
 using NPOI.XSSF.UserModel;
 using Xunit;
@@ -42,6 +43,28 @@ namespace ExcelPrint.Core.Tests
             Assert.True(ExcelPrintUtils.TemplateIsException(Workbook("PUR_Order", false), out _));
             Assert.False(ExcelPrintUtils.TemplateIsException(new byte[] { 1, 2, 3 }, out var msg));
             Assert.False(string.IsNullOrEmpty(msg));
+        }
+    
+        [Fact]
+        public void TemplateIsSavedWithWPS_LooksForTheWpsNamespaceOnTheFirstSheet()
+        {
+            var bytes = Workbook("SAL_Order", true);
+            Assert.False(ExcelPrintUtils.TemplateIsSavedWithWPS(bytes));
+
+            var ms = new MemoryStream();
+            ms.Write(bytes, 0, bytes.Length);
+            using (var zip = new ZipArchive(ms, ZipArchiveMode.Update, true))
+            {
+                var entry = zip.GetEntry("xl/worksheets/sheet1.xml");
+                string xml;
+                using (var reader = new StreamReader(entry.Open())) xml = reader.ReadToEnd();
+                entry.Delete();
+                using (var writer = new StreamWriter(zip.CreateEntry("xl/worksheets/sheet1.xml").Open()))
+                {
+                    writer.Write(xml.Replace("<worksheet ", "<worksheet xmlns:wpsCustomData=\"http://www.wps.cn/officeDocument/2013/wpsCustomData\" "));
+                }
+            }
+            Assert.True(ExcelPrintUtils.TemplateIsSavedWithWPS(ms.ToArray()));
         }
     }
 }
