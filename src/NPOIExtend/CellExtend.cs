@@ -128,14 +128,16 @@ namespace Kingdee.BOS.ExcelPrint.Core.NPOIExtend
 				case TypeCode.String:
 					var tvalue = Convert.ToString(vObj);
 					ExcelPrintCellHelper.SetTextCellValue(cell, tvalue);
-					// Only text that contains a line break turns on wrapping, and a style is
-					// created if the cell has none.
+					// Only text that contains a line break turns on wrapping. The style may be
+					// shared with other cells, so the wrapping goes on a copy of it.
 					if (!tvalue.Contains('\n')) return;
-					if (cell.CellStyle == null)
+					var wrapStyle = cell.Row.Sheet.Workbook.CreateCellStyle();
+					if (cell.CellStyle != null)
 					{
-						cell.CellStyle = cell.Row.Sheet.Workbook.CreateCellStyle();
+						wrapStyle.CloneStyleFrom(cell.CellStyle);
 					}
-					cell.CellStyle.WrapText = true;
+					wrapStyle.WrapText = true;
+					cell.CellStyle = wrapStyle;
 					break;
 				case TypeCode.DateTime:
 					var dtValue = Convert.ToDateTime(vObj);
@@ -218,9 +220,11 @@ namespace Kingdee.BOS.ExcelPrint.Core.NPOIExtend
 				double imgWidth = 0;
 				using (MemoryStream ms = new MemoryStream(value))
 				{
-					System.Drawing.Image img = System.Drawing.Image.FromStream(ms, true);
-					imgHeight = img.Height;
-					imgWidth = img.Width;
+					using (System.Drawing.Image img = System.Drawing.Image.FromStream(ms, true))
+					{
+						imgHeight = img.Height;
+						imgWidth = img.Width;
+					}
 				}
 
 				var ch = 0;//最终图片高度
@@ -306,8 +310,10 @@ namespace Kingdee.BOS.ExcelPrint.Core.NPOIExtend
 					}
 				}
 
-				// Every picture is registered as PNG, whatever format the bytes actually hold.
-				var pictureIdx = cell.Sheet.Workbook.AddPicture(value, NPOI.SS.UserModel.PictureType.PNG);
+				// JPEG bytes (those of a compressed picture among them) are registered as JPEG, and
+				// every other picture as PNG.
+				var isJpeg = value.Length > 1 && value[0] == 0xFF && value[1] == 0xD8;
+				var pictureIdx = cell.Sheet.Workbook.AddPicture(value, isJpeg ? NPOI.SS.UserModel.PictureType.JPEG : NPOI.SS.UserModel.PictureType.PNG);
 
 				IClientAnchor anchor = cell.Sheet.Workbook.GetCreationHelper().CreateClientAnchor();
 				// The anchor covers the whole merged span from Col1/Row1 to Col2/Row2. Pixel
@@ -590,9 +596,9 @@ namespace Kingdee.BOS.ExcelPrint.Core.NPOIExtend
 
 				foreach (var sheetRow in value)
 				{
-					// The replace works on raw text, so any other substring that looks like the
-					// same letter plus number is shifted too.
-					sourceCellFormula = sourceCellFormula.Replace(key + (sheetRow - rowIndexOffSet).ToString(), key + sheetRow.ToString());
+					// A reference followed by a further digit is another row, so D1 does not touch
+					// D10.
+					sourceCellFormula = System.Text.RegularExpressions.Regex.Replace(sourceCellFormula, key + (sheetRow - rowIndexOffSet).ToString() + "(?![0-9])", key + sheetRow.ToString());
 				}
 			}
 			return sourceCellFormula;
@@ -803,7 +809,7 @@ namespace Kingdee.BOS.ExcelPrint.Core.NPOIExtend
 			var sheetCF = sourceCell.Sheet.SheetConditionalFormatting;
 			if (sheetCF != null)
 			{
-				for (int c = 0; c < sheetCF.NumConditionalFormattings; c++)
+				for (int c = 0, count = sheetCF.NumConditionalFormattings; c < count; c++)
 				{
 					var cf = sheetCF.GetConditionalFormattingAt(c);
 					var ranges = cf.GetFormattingRanges();
@@ -830,11 +836,14 @@ namespace Kingdee.BOS.ExcelPrint.Core.NPOIExtend
 					}
 					// A formatting entry is removed and re-added with the extra ranges and the
 					// same rules only when something was actually added. Untouched entries keep
-					// their position.
+					// their position. A re-added entry goes to the end and is not read again, and
+					// the next entry moves into index c, so c is read again.
 					if (rangesAdd.Count > ranges.Length)
 					{
 						sheetCF.RemoveConditionalFormatting(c);
 						sheetCF.AddConditionalFormatting(rangesAdd.ToArray(), rules);
+						c--;
+						count--;
 					}
 				}
 			}

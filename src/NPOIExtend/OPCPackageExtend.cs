@@ -177,15 +177,16 @@ namespace Kingdee.BOS.ExcelPrint.Core.NPOIExtend
             {
                 var strSheet = sr.ReadToEnd();
                 var endTag = "</worksheet>";
-                // The element is appended as text just before the closing worksheet tag. A sheet
-                // that does not end exactly with that tag, including one with trailing whitespace,
-                // is left unchanged.
+                // The element is put in as text before the first element that the schema orders
+                // after it, or else before the closing worksheet tag. A sheet that does not end
+                // exactly with that tag, including one with trailing whitespace, is left unchanged.
                 if (strSheet.EndsWith(endTag, StringComparison.OrdinalIgnoreCase))
                 {
-                    strSheet = strSheet.Substring(0, strSheet.Length - endTag.Length);
+                    var index = new[] { "<drawingHF", "<picture", "<oleObjects", "<controls", "<webPublishItems", "<tableParts", "<extLst", endTag }
+                        .Select(tag => strSheet.IndexOf(tag, StringComparison.Ordinal)).Where(i => i >= 0).Min();
                     // Parsing the joined text back into a document makes sure the result is
                     // well-formed XML before it replaces the part.
-                    var legacyDrawingHF = string.Format("{0}<legacyDrawingHF r:id=\"{1}\"/>{2}", strSheet, rId, endTag);
+                    var legacyDrawingHF = strSheet.Insert(index, string.Format("<legacyDrawingHF r:id=\"{0}\"/>", rId));
                     XmlDocument xmlDocument = ExcelPrintUtils.LoadXmlSafely(legacyDrawingHF);
                     WriteToPackageOutputStream(xmlDocument, sheetPart);
                 }

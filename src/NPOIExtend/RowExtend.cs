@@ -28,9 +28,9 @@ namespace Kingdee.BOS.ExcelPrint.Core.NPOIExtend
         /// <returns></returns>
         public static double GetRowHeightInPixels(this IRow row)
         {
-            // When row is null this branch still reads row.Sheet, so a null row cannot be
-            // measured.
-            double heightInPoints = row == null ? row.Sheet.DefaultRowHeightInPoints : row.HeightInPoints;
+            // A row that was never created has no sheet to ask, so it gets the standard height
+            // of 15 pt.
+            double heightInPoints = row == null ? 15 : row.HeightInPoints;
             // Points are converted to EMU and then to pixels. For example, 15 pt is 190500 EMU,
             // which divided by 9525 EMU per pixel gives 20 px.
             return Units.ToEMU(heightInPoints) / (Units.EMU_PER_PIXEL);

@@ -144,7 +144,11 @@ namespace Kingdee.BOS.ExcelPrint.Core.NPOIExtend
 				XSSFWorkbook workbook = WorkbookExtend.LoadWorkbook(buffer) as XSSFWorkbook;
 				packagePart = (workbook.GetSheet(sheet.SheetName) as XSSFSheet).GetPackagePart();
 			}
-			XmlDocument xmlDocument = POIXMLDocumentPart.ConvertStreamToXml(packagePart.GetInputStream());
+			XmlDocument xmlDocument;
+			using (System.IO.Stream partStream = packagePart.GetInputStream())
+			{
+				xmlDocument = POIXMLDocumentPart.ConvertStreamToXml(partStream);
+			}
 			// Only the first headerFooter element counts. A missing attribute or a value other
 			// than 1 leaves the flag false.
 			XmlNodeList headerFooterNodes = xmlDocument.GetElementsByTagName("headerFooter");
@@ -271,19 +275,22 @@ namespace Kingdee.BOS.ExcelPrint.Core.NPOIExtend
 			IEnumerable<IGrouping<string, MergedRegionInfo>> duplicateGroups = from g in (from r in mergedRegionInfos
 				group r by $"{r.FirstRow}-{r.LastRow}-{r.FirstCol}-{r.LastCol}").Where((IGrouping<string, MergedRegionInfo> g) => g.Count() > 1)
 				select g;
+			List<MergedRegionInfo> allDuplicates = new List<MergedRegionInfo>();
 			foreach (IGrouping<string, MergedRegionInfo> group in duplicateGroups)
 			{
 				// In each group of identical ranges, the region with the lowest index is kept. The
-				// others are removed highest index first so that the remaining indexes stay valid.
+				// others of all groups are removed highest index first so that the remaining
+				// indexes stay valid.
 				List<MergedRegionInfo> duplicates = group.OrderByDescending((MergedRegionInfo i) => i.Index).ToList();
 				if (duplicates.Count > 0)
 				{
 					duplicates.Remove(duplicates.Last());
 				}
-				foreach (MergedRegionInfo duplicate in duplicates)
-				{
-					sheet.RemoveMergedRegion(duplicate.Index);
-				}
+				allDuplicates.AddRange(duplicates);
+			}
+			foreach (MergedRegionInfo duplicate in allDuplicates.OrderByDescending((MergedRegionInfo i) => i.Index))
+			{
+				sheet.RemoveMergedRegion(duplicate.Index);
 			}
 			sheet.RemoveIllegalMergedRegion();
 		}
@@ -688,9 +695,8 @@ namespace Kingdee.BOS.ExcelPrint.Core.NPOIExtend
 			{
 				HSSFShapeContainer container = sheet.DrawingPatriarch as HSSFShapeContainer;
 				IList<HSSFShape> children = container.Children;
-				// Removing from the list while indexing forward skips the element that follows
-				// each removed shape.
-				for (int i = 0; i < children.Count; i++)
+				// Walking backwards keeps the index right when a shape is removed.
+				for (int i = children.Count - 1; i >= 0; i--)
 				{
 					HSSFShape shape = children[i];
 					if (shape is HSSFPicture && shape.Anchor is HSSFClientAnchor)
@@ -1172,7 +1178,8 @@ namespace Kingdee.BOS.ExcelPrint.Core.NPOIExtend
 						if (cell != null && cell.CellType == CellType.Formula && cell.CellFormula != "")
 						{
 							CellReference cellReference = new CellReference(cell.CellFormula);
-							ICell sourceCell = sheet.GetRow(cellReference.Row).GetCell((int)cellReference.Col);
+							ISheet sourceSheet = cellReference.SheetName == null ? sheet : sheet.Workbook.GetSheet(cellReference.SheetName);
+							ICell sourceCell = sourceSheet.GetRow(cellReference.Row).GetCell((int)cellReference.Col);
 							if (sourceCell == null)
 							{
 								continue;
@@ -1716,9 +1723,7 @@ namespace Kingdee.BOS.ExcelPrint.Core.NPOIExtend
 				IRow row = sheet.GetRow(i);
 				if (row != null && row.LastCellNum > columnCount)
 				{
-					// Unlike GetPrintAreaInPixel2, this may lower columnCount when a later row's
-					// last non-empty cell is earlier.
-					columnCount = row.GetLastNotEmptyCellNum();
+					columnCount = Math.Max(columnCount, row.GetLastNotEmptyCellNum());
 				}
 			}
 			double totalWidth = 0.0;
@@ -1810,7 +1815,7 @@ namespace Kingdee.BOS.ExcelPrint.Core.NPOIExtend
 			// In each comma part, letters with optional digits are found. If any match has no
 			// digits, the whole part is read as whole columns from the column's row 1 to
 			// LastRowNum.
-			Regex regex = new Regex("([A-Za-z])+(\\d)*");
+			Regex regex = new Regex("([A-Za-z]+)(\\d*)");
 			foreach (string part in parts)
 			{
 				MatchCollection matchCollection = regex.Matches(part);

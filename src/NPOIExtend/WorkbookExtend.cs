@@ -13,9 +13,8 @@ namespace Kingdee.BOS.ExcelPrint.Core.NPOIExtend
         /// <param name="filePath"></param>
         public static void SaveToFile(this IWorkbook wb, string filePath)
         {
-            // OpenWrite does not truncate the file, so writing a smaller workbook over a larger
-            // existing file leaves the old bytes after the new content.
-            using (FileStream fs = File.OpenWrite(filePath))
+            // Create truncates an existing file, so no old bytes are left after the new content.
+            using (FileStream fs = File.Create(filePath))
             {
                 wb.Write(fs);
             }
@@ -123,9 +122,13 @@ namespace Kingdee.BOS.ExcelPrint.Core.NPOIExtend
             }
             // Any sheet already named destName is removed first, so the copy replaces it instead
             // of failing on a duplicate name. If the source sheet is missing, the old sheet is
-            // still removed and nothing is added.
-            wb.RemoveSheetByName(destName);
+            // still removed and nothing is added. A sheet cloned onto itself is kept as it is.
             var oldSheet = otherWb.GetSheet(sourceName);
+            if (oldSheet == wb.GetSheet(destName))
+            {
+                return;
+            }
+            wb.RemoveSheetByName(destName);
             if (oldSheet != null)
             {
                 var sheet = wb.CreateSheet(destName);
@@ -158,8 +161,7 @@ namespace Kingdee.BOS.ExcelPrint.Core.NPOIExtend
         /// <param name="destName"></param>
         public static void CloneSheet(this IWorkbook wb, string sourceName, string destName)
         {
-            // When sourceName equals destName, the source is removed before it is looked up, so
-            // nothing is copied.
+            // When sourceName equals destName, or destName is empty, the sheet stays as it is.
             wb.CloneSheetFromOtherWb(wb, sourceName, destName);
         }
     }

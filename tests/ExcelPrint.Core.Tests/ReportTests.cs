@@ -80,6 +80,22 @@ namespace ExcelPrint.Core.Tests
         }
 
         [Fact]
+        public void LineBreaks_WrapOnlyTheirOwnCell()
+        {
+            var host = new SampleHost();
+            Report(host);
+            var ds = new DataSet();
+            ds.Tables.Add(Items(("Bolt\nM8", 3m), ("Nut", 5m)));
+
+            var sheet = Read(PrintCached(host, ReportId, ds)).GetSheetAt(0);
+
+            NPOI.SS.UserModel.ICell Find(string text) => Enumerable.Range(0, sheet.LastRowNum + 1).Select(sheet.GetRow)
+                .Where(r => r != null).SelectMany(r => r.Cells).First(c => c.ToString() == text);
+            Assert.True(Find("Bolt\nM8").CellStyle.WrapText);
+            Assert.False(Find("Nut").CellStyle.WrapText);
+        }
+
+        [Fact]
         public void PagedReportView_GivesASheetPerPage_AlsoWhenFetchedInBatches()
         {
             var host = new SampleHost();

@@ -210,12 +210,16 @@ namespace Kingdee.BOS.ExcelPrint.Core.NPOIExtend.DataInfo
             double val = 0;
             foreach (var cell in cells)
             {
-                // A cell that holds a formula is expanded through its own Sum range instead of
+                // A cell that holds a Sum is expanded through its own Sum range instead of
                 // reading its stored value. Without this, nested sums would add cached or zero
-                // values.
-                if (cell.CellType == NPOI.SS.UserModel.CellType.Formula)
+                // values. Any other formula is evaluated.
+                if (cell.CellType == NPOI.SS.UserModel.CellType.Formula && cell.CellFormula.IsSumFormula())
                 {
                     val += InnerSum(cell);
+                }
+                else if (cell.CellType == NPOI.SS.UserModel.CellType.Formula)
+                {
+                    val += EvaluateNumber(cell);
                 }
                 else
                 {
@@ -226,9 +230,9 @@ namespace Kingdee.BOS.ExcelPrint.Core.NPOIExtend.DataInfo
         }
 
         /// <summary>
-        /// This assumes every formula cell inside the range is itself a Sum. The depth is checked
-        /// before each deeper level, up to a limit of 100, which stops cyclic references from
-        /// recursing forever.
+        /// Sum cells inside the range are expanded in turn, and other formula cells evaluated. The
+        /// depth is checked before each deeper level, up to a limit of 100, which stops cyclic
+        /// references from recursing forever.
         /// </summary>
         double InnerSum(NPOI.SS.UserModel.ICell cell, int depth = 1)
         {
@@ -237,11 +241,15 @@ namespace Kingdee.BOS.ExcelPrint.Core.NPOIExtend.DataInfo
             double val = 0;
             foreach (var c in cells)
             {
-                if (c.CellType == NPOI.SS.UserModel.CellType.Formula)
+                if (c.CellType == NPOI.SS.UserModel.CellType.Formula && c.CellFormula.IsSumFormula())
                 {
                     int nextDepth = depth;
                     Kingdee.BOS.Util.RecursionLimitUtils.Run(ref nextDepth, 100, "CellFormula.InnerSum", null);
                     val += InnerSum(c, nextDepth);
+                }
+                else if (c.CellType == NPOI.SS.UserModel.CellType.Formula)
+                {
+                    val += EvaluateNumber(c);
                 }
                 else
                 {
@@ -249,6 +257,15 @@ namespace Kingdee.BOS.ExcelPrint.Core.NPOIExtend.DataInfo
                 }
             }
             return val;
+        }
+
+        /// <summary>
+        /// The number a formula other than Sum gives, or 0 when it gives no number.
+        /// </summary>
+        double EvaluateNumber(NPOI.SS.UserModel.ICell cell)
+        {
+            var value = Sheet.Workbook.GetCreationHelper().CreateFormulaEvaluator().Evaluate(cell);
+            return value != null && value.CellType == NPOI.SS.UserModel.CellType.Numeric ? value.NumberValue : 0;
         }
 
         /// <summary>
@@ -301,11 +318,12 @@ namespace Kingdee.BOS.ExcelPrint.Core.NPOIExtend.DataInfo
                     subStrings.Add(fs);
                 }
 
-                if (fsType == FormulaType.BeginString)
+                // A lone quote closes the text it stands in, and opens one elsewhere.
+                if (fsType == FormulaType.BeginString && !(isInnerString && fs == "\""))
                 {
                     isInnerString = true;
                 }
-                else if (fsType == FormulaType.EndString)
+                else if (fsType == FormulaType.EndString || fs == "\"")
                 {
                     isInnerString = false;
                 }
@@ -360,9 +378,9 @@ namespace Kingdee.BOS.ExcelPrint.Core.NPOIExtend.DataInfo
             }
 
             string strFlag = "\"";
-            // A lone quote character, or any quoted text, counts as FullString because it both
-            // starts and ends with a quote.
-            if (s.StartsWith(strFlag) && s.EndsWith(strFlag))
+            // Quoted text counts as FullString. A lone quote character only opens or closes a
+            // text, so it counts as BeginString.
+            if (s.Length > 1 && s.StartsWith(strFlag) && s.EndsWith(strFlag))
             {
                 return FormulaType.FullString;
             }
