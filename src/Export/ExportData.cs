@@ -131,8 +131,8 @@ namespace Kingdee.BOS.ExcelPrint.Core.Export
                 List<string> rawEntryFilters = GetRawEntryFilters(workbookFromOriginalExcel);
                 ISheet templateSheet = workbookFromOriginalExcel.GetSheet("Template");
                 List<FieldCellInfo> fieldInfos;
-                GetFieldsCellInfos(templateSheet, out fieldInfos);
                 LoadNotePrintPara(printPara);
+                GetFieldsCellInfos(templateSheet, out fieldInfos);
 
                 var lstBillValueInfo = new List<BillEntryValueInfo>();
                 // SplitGetObjectByData内部会把list合在一起，所以不需要在外面合并了
@@ -236,10 +236,9 @@ namespace Kingdee.BOS.ExcelPrint.Core.Export
 
                 foreach (var kv in billPks)
                 {
-                    // When merging, a template is kept only if its comma-separated id string
-                    // contains the merge key returned for all ids. This is a substring test, not a
-                    // test on whole ids.
-                    if (!kv.Value.Contains(queryString))
+                    // When merging, a template is kept only if its comma-separated ids contain the
+                    // merge key returned for all ids.
+                    if (!kv.Value.Split(',').Contains(queryString))
                     {
                         // FirstOrDefault may return null here, and Remove is then called with
                         // null.
@@ -272,8 +271,8 @@ namespace Kingdee.BOS.ExcelPrint.Core.Export
                 List<string> ids = IsMerged ? pkHashSet.ToList() : dctIds[templateId];
                 string exceptionMessage = "";
 
-                // _sheetNameFormat is only reset before the loop, so a template with no entry of
-                // its own keeps the format set by an earlier template.
+                // Each template takes its own format, or none.
+                _sheetNameFormat = string.Empty;
                 if (param != null && (param as Dictionary<string, string>).ContainsKey(templateId))
                 {
                     _sheetNameFormat = (param as Dictionary<string, string>)[templateId];
@@ -462,7 +461,7 @@ namespace Kingdee.BOS.ExcelPrint.Core.Export
                         {
                             if (kv.PrimaryKey.EqualsIgnoreCase(c.PrimaryKey))
                             {
-                                value = kv.CellValueInfo.Value.ToString();
+                                value = Convert.ToString(kv.CellValueInfo.Value);
                                 break;
 
                             }
@@ -592,23 +591,23 @@ namespace Kingdee.BOS.ExcelPrint.Core.Export
             var fieldInfos = FieldCellInfo.Parse(templateString);
             foreach (var fieldInfo in fieldInfos)
             {
+                // Entry fields are read from the first entry row, every other field from the bill.
+                var rowValueInfo = billValueInfo;
                 if (GetEntityType(fieldInfo.EntityKey) == EntityConst.ENTRY)
                 {
-                    // billValueInfo is replaced within the loop, so later fields in the same
-                    // string are read from this first entry row, not from the bill.
-                    billValueInfo = billValueInfo.GetEntry(fieldInfo.EntityKey).FirstOrDefault();
+                    rowValueInfo = billValueInfo.GetEntry(fieldInfo.EntityKey).FirstOrDefault();
                 }
                 else if (GetEntityType(fieldInfo.EntityKey) == EntityConst.SUBSUBENTRY)
                 {
-                    billValueInfo = billValueInfo.GetParentValueInfos(fieldInfo.EntityKey).FirstOrDefault();
+                    rowValueInfo = billValueInfo.GetParentValueInfos(fieldInfo.EntityKey).FirstOrDefault();
 
-                    if (billValueInfo != null)
+                    if (rowValueInfo != null)
                     {
-                        billValueInfo = billValueInfo.GetEntry(fieldInfo.EntityKey).FirstOrDefault();
+                        rowValueInfo = rowValueInfo.GetEntry(fieldInfo.EntityKey).FirstOrDefault();
                     }
                 }
 
-                var cellValueInfo = LoadFieldValue(fieldInfo, billValueInfo);
+                var cellValueInfo = LoadFieldValue(fieldInfo, rowValueInfo);
                 if (cellValueInfo != null)
                 {
                     // A field whose value cannot be found keeps its ${...} placeholder in the
@@ -1479,8 +1478,9 @@ namespace Kingdee.BOS.ExcelPrint.Core.Export
             var formatters = new List<IFormatter>();
             // Paging of sub-entries is done on the root rows. For example, 12 root rows at 5 per
             // page give 3 pages (5, 5, 2 root rows), and each page then collects all sub rows
-            // under its root rows, so a page can hold more than 5 sub rows.
-            var total = (int)Math.Ceiling(rootEntryValueInfos.Count * 1.0 / _rowPerPage);
+            // under its root rows, so a page can hold more than 5 sub rows. With no root rows
+            // there is still one empty page, as for an empty entry.
+            var total = Math.Max(1, (int)Math.Ceiling(rootEntryValueInfos.Count * 1.0 / _rowPerPage));
             for (int i = 0; i < total; i++)
             {
                 var vals = rootEntryValueInfos.Skip(_rowPerPage * i).Take(_rowPerPage).ToList();
@@ -1775,6 +1775,10 @@ namespace Kingdee.BOS.ExcelPrint.Core.Export
             {
                 name = string.Empty;
             }
+            // These characters are not allowed in sheet names, so they are removed before the
+            // names are compared.
+            name = name.Replace("\\", "").Replace("/", "").Replace("?", "")
+                .Replace("*", "").Replace("[", "").Replace("]", "").Replace(":", "");
 
             int num = 0;
             for (int i = 0; i < sheet.Workbook.NumberOfSheets; i++)
@@ -1791,9 +1795,6 @@ namespace Kingdee.BOS.ExcelPrint.Core.Export
             {
                 name = name + "_" + num;
             }
-            // These characters are not allowed in sheet names, so they are removed.
-            name = name.Replace("\\", "").Replace("/", "").Replace("?", "")
-                .Replace("*", "").Replace("[", "").Replace("]", "").Replace(":", "");
             // A name longer than 31 characters is replaced by the first 31 digits of a new GUID,
             // so it no longer carries the bill number.
             if (name.Length > 31)

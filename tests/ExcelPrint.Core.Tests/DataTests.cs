@@ -37,6 +37,13 @@ namespace ExcelPrint.Core.Tests
                 new Dictionary<string, List<string>> { { "FEntity", new List<string> { "101", "103" } } });
 
             Assert.Equal(new[] { "Bolt", "Gear" }, Materials(bytes, "SO001"));
+            // The server's data load takes selected rows without any entry filter list.
+            var fields = Kingdee.BOS.ExcelPrint.Core.Export.Template.FieldCellInfo.Parse("${FEntity.FMaterial}");
+            var loaded = new Kingdee.BOS.ExcelPrint.Core.Export.DataProvider.DataProviderOnServer(host.Ctx, SampleHost.FormId).LoadCellValueInfos(
+                Kingdee.BOS.Util.ObjectUtils.GetObjectSream(fields), new object[] { "1" }, false,
+                selectedEntityIds: new Dictionary<string, List<string>> { { "FEntity", new List<string> { "102" } } });
+            var bill = ((List<Kingdee.BOS.ExcelPrint.Core.Export.DataHandler.BillEntryValueInfo>)Kingdee.BOS.Util.ObjectUtils.GetObject(loaded)).Single();
+            Assert.Equal("Nut", bill.GetEntry("FEntity").Single().GetCellValueInfo(fields[0]).Value);
         }
 
         [Fact]

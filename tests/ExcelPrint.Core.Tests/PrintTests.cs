@@ -55,5 +55,21 @@ namespace ExcelPrint.Core.Tests
             Assert.Equal("SO002", sheet.GetRow(2).GetCell(1).StringCellValue);
             Assert.Equal(new[] { "Gear", "Bolt", "Nut" }, Enumerable.Range(6, 3).Select(r => sheet.GetRow(r).GetCell(1).StringCellValue));
         }
+
+        [Fact]
+        public void MergedPrinting_WithoutBillNumbers_KeepsTheTemplateOfTheLatestKey()
+        {
+            var host = new SampleHost();
+            host.Order.BusinessInfo.BillNoFieldKey = null;
+            host.AddBill(9, "SO009", "Acme", ("Bolt", 1, 1m));
+            host.AddBill(10, "SO010", "Zenith", ("Gear", 1, 1m));
+            host.Template("T1");
+            host.Template("T2", wb => SampleHost.Set(wb.GetSheet("Template"), 0, 5, "second template"));
+
+            var bytes = ExcelPrintUtils.FillBillDataToTemplate(host.Ctx, SampleHost.FormId, host.Templates("T1", "T2"),
+                new Dictionary<string, object>(), new Dictionary<string, string> { { "T1", "9" }, { "T2", "10" } }, true);
+
+            Assert.Contains("second template", SampleHost.AllTexts(bytes));
+        }
     }
 }

@@ -109,6 +109,9 @@ namespace ExcelPrint.Core.Tests
             Assert.Equal(3, Read(whole).NumberOfSheets);
             Assert.Equal(new[] { "Sales report", "Title:", "Paged", "Item", "Qty", "Pin", "9", "Cap", "2" }, Cells(whole, 1));
             Assert.Equal(AllTexts(whole), AllTexts(batched));
+            // A page that fails to load prints as an empty page.
+            var failed = PrintCached(host, ReportId, new MoveReportView(host.Ctx, new ReportTitles(), Items(("Gear", 1m)), null));
+            Assert.Equal(new[] { "Sales report", "Title:", "Item", "Qty" }, Cells(failed, 1));
         }
 
         [Fact]

@@ -39,11 +39,12 @@ namespace ExcelPrint.Core.Tests
                 new object[] { "Check", "Ann", new DateTime(2026, 12, 1) }, new object[] { "Check", "Bob", new DateTime(2026, 12, 2) },
                 new object[] { "Sign", "Cy", new DateTime(2026, 12, 3) });
             host.Ctx.Store.Discussions["1"] = Table(new[] { "ac_FCreatorName", "ac_FContent" }, new object[] { "Dee", "Looks fine" });
-            host.Ctx.Store.WorkflowNodes["1"] = Table(new[] { "NodeKey", "FReceiverName" }, new object[] { "Sign", "Cy" });
+            host.Ctx.Store.WorkflowNodes["1"] = Table(new[] { "NodeKey", "FReceiverName" }, new object[] { "Sign", "Cy" }, new object[] { "Check", "Bob" });
             host.Template("T1", wb =>
             {
                 var t = wb.GetSheet("Template");
                 Set(t, 1, 0, "${WorkflowNode.Sign.FReceiverName}");
+                Set(t, 1, 1, "${WorkflowNode.Check.FReceiverName}");
                 Set(t, 9, 0, "${ApproveLine.ac_approve_FActivityName}");
                 Set(t, 9, 1, "${ApproveLine.ac_approve_FReceiverName}");
                 Set(t, 11, 0, "${WorkflowDiscuss.ac_FContent}");
@@ -54,6 +55,7 @@ namespace ExcelPrint.Core.Tests
 
             var texts = Texts(sheet);
             Assert.Equal("Cy", sheet.GetRow(1).GetCell(0).StringCellValue);
+            Assert.Equal("Bob", sheet.GetRow(1).GetCell(1).StringCellValue);
             Assert.Equal(new[] { "Check", "Bob", "Sign", "Cy" }, texts.SkipWhile(t => t != "Nut").Skip(3).Take(4));
             Assert.DoesNotContain("Ann", texts);
             Assert.Contains("Looks fine", texts);

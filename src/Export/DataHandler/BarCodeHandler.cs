@@ -148,8 +148,12 @@ namespace Kingdee.BOS.ExcelPrint.Core.Export.DataHandler
         /// <returns></returns>
         public static byte[] EncodeValueToByte(string encodeType, object value, InvokeType invokeType = InvokeType.Server)
         {
-            // Returns null when the encoder returns no image.
-            return BarCodeHandler.ImageToByte(BarCodeHandler.EncodeValue(encodeType, value, invokeType));
+            // Returns null when the encoder returns no image. The image is released once it is
+            // turned into bytes.
+            using (var image = BarCodeHandler.EncodeValue(encodeType, value, invokeType))
+            {
+                return BarCodeHandler.ImageToByte(image);
+            }
         }
     }
 }

@@ -167,7 +167,7 @@ namespace Kingdee.BOS.ExcelPrint.Core.Export.DataHandler
 
 			if (this.FormMetadata.ModelTypeId == 100 || this.FormMetadata.ModelTypeId == 400)
 			{
-				this.MergeEntryFilters(bsInfo, rawEntryFilters, selectedEntityIds);
+				this.MergeEntryFilters(bsInfo, ref rawEntryFilters, selectedEntityIds);
 				this.FilterAndSortEntryDatas(bsInfo, pks.Select(p => p.ToString()).ToList(), billDatas, fieldInfos, rawEntryFilters);
 			}
 
@@ -392,7 +392,7 @@ namespace Kingdee.BOS.ExcelPrint.Core.Export.DataHandler
 				}
 				else
 				{
-					return pks.OrderByDescending(p => p).First();
+					return pks.OrderByDescending(p => Convert.ToInt64(p)).First();
 				}
 			}
 		}
@@ -504,15 +504,16 @@ namespace Kingdee.BOS.ExcelPrint.Core.Export.DataHandler
 					return datas.OrderByDescending(d => d[billNo.DynamicProperty.Name].ToString()).ToList();
 				}
 			}
-			return datas.OrderByDescending(d => d[d.DynamicObjectType.PrimaryKey].ToString()).ToList();
+			return datas.OrderByDescending(d => d[d.DynamicObjectType.PrimaryKey]).ToList();
 
 		}
 
-		private void MergeEntryFilters(BusinessInfo bsInfo, List<string> rawEntryFilters, Dictionary<string, List<string>> selectedEntityIds)
+		private void MergeEntryFilters(BusinessInfo bsInfo, ref List<string> rawEntryFilters, Dictionary<string, List<string>> selectedEntityIds)
 		{
 			if (selectedEntityIds == null) {
 				return;
 			}
+			rawEntryFilters = rawEntryFilters ?? new List<string>();
 			foreach (var kv in selectedEntityIds) {
 				var entryKey = kv.Key;
 				var selectedIds = kv.Value;
@@ -969,16 +970,17 @@ namespace Kingdee.BOS.ExcelPrint.Core.Export.DataHandler
 		private List<SimpleCellValueInfo> GetWorkflowNodeValueInfos(string billId, List<FieldCellInfo> fields)
 		{
 			var groups = fields.GroupBy(f => f.FieldKey.ToLower());
+			var valueInfos = new List<SimpleCellValueInfo>();
 			foreach (var group in groups)
 			{
 				DynamicObjectCollection datas = ExcelPrintExtUtils.GetNodeData(this.CTX, this.FormMetadata, billId, group.Key);
 				if (datas != null && datas.Count > 0)
 				{
-					return group.Select(@field => GetGetWorkflowFieldValue("", datas[0], @field)).ToList();
+					valueInfos.AddRange(group.Select(@field => GetGetWorkflowFieldValue("", datas[0], @field)));
 				}
 			}
 
-			return new List<SimpleCellValueInfo>();
+			return valueInfos;
 		}
 
 

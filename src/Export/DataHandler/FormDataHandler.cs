@@ -1242,6 +1242,7 @@ namespace Kingdee.BOS.ExcelPrint.Core.Export.DataHandler
                 // The print count is one higher than stored because this print is not yet
                 // recorded; a stored 0 therefore shows as 1 and is never blanked.
                 value++; // 打印次数再加1
+                valueInfo.Value = value;
             }
             if (value == 0 && !field.IsZeroShow())
             {
@@ -1332,7 +1333,7 @@ namespace Kingdee.BOS.ExcelPrint.Core.Export.DataHandler
             }
             FieldCellInfo cellInfo = valueInfo.CellInfo as FieldCellInfo;
             string propertyKey2 = "";
-            if (cellInfo.PropertyKey2.Count > 0)
+            if (cellInfo != null && cellInfo.PropertyKey2.Count > 0)
             {
                 propertyKey2 = cellInfo.PropertyKey2[0];
             }

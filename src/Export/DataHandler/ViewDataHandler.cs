@@ -38,10 +38,9 @@ namespace Kingdee.BOS.ExcelPrint.Core.Export.DataHandler
             {
                 ISysReportViewService sysReportViewService = view as ISysReportViewService;
 
-                // A page that fails to load comes back as null, so the next line throws on
-                // rptData.DataSource.
+                // A page that fails to load comes back as null and gives an empty page.
                 IReportData rptData = GetMoveReportData(view, curPage);
-                DataTable dtReport = _dataHelper.FormatTable(sysReportViewService, view.Context, rptData.DataSource);//Entry
+                DataTable dtReport = _dataHelper.FormatTable(sysReportViewService, view.Context, rptData?.DataSource);//Entry
                 DataTable dtReportEntry = GetPageDataTable(dtReport, curPage);
                 DataTable dtReportHead = GetPageHeadTable(view, rptData, totalPage, curPage);//Head
                 var tuple = Tuple.Create<DataTable, DataTable>(dtReportHead, dtReportEntry);
@@ -83,7 +82,7 @@ namespace Kingdee.BOS.ExcelPrint.Core.Export.DataHandler
                 var rptData = GetMoveReportData(view, curPage);
 
                 //Entry
-                var dtReport = _dataHelper.FormatTable(sysReportViewService, view.Context, rptData.DataSource);//格式化
+                var dtReport = _dataHelper.FormatTable(sysReportViewService, view.Context, rptData?.DataSource);//格式化
                 var dtReportEntry = GetPageDataTable(dtReport, curPage);
 
                 //Head：分页页码、抬头

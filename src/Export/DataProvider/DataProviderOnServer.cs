@@ -587,6 +587,7 @@ namespace Kingdee.BOS.ExcelPrint.Core.Export.DataProvider
             string key = "FExcelPrintWaterMark";
             var contract = ServiceFactory.GetSystemParameterService(CTX);
             var pValue = contract.GetParamter(CTX, 0, 0, "BOS_PlatformConfig", key, 0);
+            ServiceFactory.CloseService((object)contract);
             bool enableWaterMark = ObjectUtils.Object2Bool(pValue, false);
 
             string text = GetPrintLicenseWatermarkExt(CTX);
@@ -613,6 +614,7 @@ namespace Kingdee.BOS.ExcelPrint.Core.Export.DataProvider
             {
                 var service = ServiceFactory.GetUserService(CTX);
                 var extend = service.GetGlobalWatermarkConfig(CTX, null);
+                ServiceFactory.CloseService((object)service);
                 if (extend != null)
                 {
                     text = string.Format("{0} {1}", text, extend.WatermarkText);

@@ -134,21 +134,16 @@ namespace Kingdee.BOS.ExcelPrint.Core.Formatters.DataInfo
             if (!string.IsNullOrWhiteSpace(str))
             {
                 List<int> starts = new List<int>();
-                // Start and end positions are collected separately and paired by order. For
-                // "${A.B}" with "${" and "}", start 0 and end 5 pair up and give Substring(2, 3) =
-                // "A.B".
-                starts.Add(str.IndexOf(startStr));
-                for (int i = str.IndexOf(startStr) + 1; i <= str.LastIndexOf(startStr); i++)
-                {
-                    i = str.IndexOf(startStr, i);
-                    starts.Add(i);
-                }
+                // Each end is the first one after its start, and the next start is looked for
+                // after that end. For "${A.B}" with "${" and "}", start 0 and end 5 pair up and
+                // give Substring(2, 3) = "A.B".
                 List<int> ends = new List<int>();
-                ends.Add(str.IndexOf(endStr));
-                for (int i = str.IndexOf(endStr) + 1; i <= str.LastIndexOf(endStr); i++)
+                for (int i = str.IndexOf(startStr); i >= 0;)
                 {
-                    i = str.IndexOf(endStr, i);
-                    ends.Add(i);
+                    int end = str.IndexOf(endStr, i + startStr.Length);
+                    starts.Add(i);
+                    ends.Add(end);
+                    i = end < 0 ? -1 : str.IndexOf(startStr, end + endStr.Length);
                 }
 
                 for (int i = 0; i < starts.Count && i < ends.Count; i++)
